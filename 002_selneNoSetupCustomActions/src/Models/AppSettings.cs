@@ -11,10 +11,11 @@ namespace selneNo.Setup.CustomActions.Models
     }
     public class Logging
     {
-        /// <summary>
-        /// LogLevel type is not defined in this file.
-        /// </summary>
         public LogLevel LogLevel { get; set; }
+    }
+    public class LogLevel
+    {
+        public string Default { get; set; }
     }
     public class GatewaySettings
     {
@@ -44,5 +45,17 @@ namespace selneNo.Setup.CustomActions.Models
         public string TenantName { get; set; }
         public string OrganizationId { get; set; }
 
+    }
+
+    public class ProxySettings
+    {
+        public bool Enabled { get; set; }
+        public string Host { get; set; }
+        /// <summary>
+        /// Kept as text; the gateway parses it with int.Parse.
+        /// </summary>
+        public string Port { get; set; }
+        public string Username { get; set; }
+        public string Password { get; set; }
     }
 }
