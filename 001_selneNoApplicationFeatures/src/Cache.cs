@@ -99,10 +99,10 @@ public class Cache
     {
         _cache.AddOrUpdate(cacheObject.UrlPath, cacheObject, (key, existingVal) => cacheObject);
 
-        // An entry that is not yet Added is still being fetched. Registering a wait handle here
+        // An entry that is not yet Available is still being fetched. Registering a wait handle here
         // lets other requests for the same key await SignalCompletion instead of downloading
         // again.
-        if (cacheObject.Status != CacheStatus.Added)
+        if (cacheObject.Status != CacheStatus.Available)
         {
             GetOrCreateCompletionSource(cacheObject.UrlPath, RequestLockTimeout);
             return;
@@ -219,7 +219,7 @@ public class Cache
 
     private Stream? TryGetFileData(CacheObject cacheObject, long from, long to)
     {
-        if (cacheObject.Status != CacheStatus.Added)
+        if (cacheObject.Status != CacheStatus.Available)
             return null;
 
         try
@@ -360,7 +360,7 @@ public class Cache
                     folderFile.Delete();
 
                     // If the key cannot be removed but is still present, the entry is marked
-                    // Invalidated so readers stop treating it as Added.
+                    // Invalidated so readers stop treating it as Available.
                     if (!_cache.TryRemove(urlPath, out _))
                     {
                         if (_cache.TryGetValue(urlPath, out var oldCacheObject))

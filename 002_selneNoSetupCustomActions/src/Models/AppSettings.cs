@@ -1,4 +1,4 @@
-namespace selneNo.Setup.CustomActions.Models
+namespace selneNo.Domain.Settings
 {
     public class AppSettings
     {
@@ -34,6 +34,7 @@ namespace selneNo.Setup.CustomActions.Models
         /// Size is a whole number of gigabytes; it matters only when EnableCache is true.
         /// </summary>
         public int CacheDiskSizeInGb { get; set; }
+        public bool UseAsSystemProxy { get; set; }
     }
 
     public class OrbixSettings

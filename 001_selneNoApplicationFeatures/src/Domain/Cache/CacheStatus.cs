@@ -1,0 +1,8 @@
+namespace selneNo.Domain.Cache;
+
+public enum CacheStatus
+{
+    InProgress,
+    Available,
+    Invalidated
+}
