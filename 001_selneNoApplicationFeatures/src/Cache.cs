@@ -143,7 +143,8 @@ public class Cache
     public static MemoryMappedFile CreateMemoryMappedFile(string path)
     {
         // The map name is the file's name, and OpenExisting in Set looks it up by that same name.
-        return MemoryMappedFile.CreateFromFile(path, FileMode.Open, Path.GetFileName(path), 0, MemoryMappedFileAccess.Read);
+        // Only Windows has named maps; elsewhere the map has no name.
+        return MemoryMappedFile.CreateFromFile(path, FileMode.Open, OperatingSystem.IsWindows() ? Path.GetFileName(path) : null, 0, MemoryMappedFileAccess.Read);
     }
 
     public static string GetMemoryMappedDefaultName(string path)
@@ -226,7 +227,8 @@ public class Cache
         {
             // The file is mapped on first read if no mapping is cached for the key.
             var mmf = _memoryMappedFileCache.GetOrAdd(cacheObject.UrlPath, _ => CreateMemoryMappedFile(cacheObject));
-            var stream = mmf.CreateViewStream(from, to, MemoryMappedFileAccess.Read);
+            // The view holds the bytes from 'from' up to, not including, 'to'.
+            var stream = mmf.CreateViewStream(from, to - from, MemoryMappedFileAccess.Read);
             // The hit count and last access time are updated on the thread pool, after the view is
             // created, so the read does not wait on the database lock.
             ThreadPool.QueueUserWorkItem(s => ((Cache)s).UpdateDatabase(cacheObject, cj =>
@@ -254,8 +256,9 @@ public class Cache
         // With no range given, the whole file is served.
         var rangeValue = range.Ranges.FirstOrDefault() ?? new (0, cacheObject.FileSize);
 
-        // An open-ended range such as "bytes=100-" has no To, so it is capped at the file size.
-        return TryGetFileData(cacheObject, rangeValue.From ?? 0, Math.Min(rangeValue.To ?? long.MaxValue, cacheObject.FileSize));
+        // An HTTP range's To is inclusive. An open-ended range such as "bytes=100-" has no To, so it
+        // is capped at the file size.
+        return TryGetFileData(cacheObject, rangeValue.From ?? 0, Math.Min(rangeValue.To + 1 ?? long.MaxValue, cacheObject.FileSize));
     }
 
     public string GetCacheFilePath(CacheObject cacheObject)

@@ -1,6 +1,8 @@
+extern alias Installer;
+
 using System.Security.Cryptography;
 using System.Text;
-using selneNo.Setup.CustomActions;
+using Installer::selneNo.Setup.CustomActions;
 using Xunit;
 
 namespace selneNo.Gateway.Tests;
