@@ -122,12 +122,20 @@ public class Cache
             memoryMappedFile = CreateMemoryMappedFile(cacheObject);
         }
 
-        _memoryMappedFileCache.AddOrUpdate(cacheObject.UrlPath, memoryMappedFile, (key, existingVal) => memoryMappedFile);
+        _memoryMappedFileCache.AddOrUpdate(cacheObject.UrlPath, memoryMappedFile, (key, existingVal) =>
+        {
+            existingVal.Dispose();
+            return memoryMappedFile;
+        });
 
-        // The database insert and the size check run on the thread pool, so Set returns without
-        // waiting on the database lock.
-        ThreadPool.QueueUserWorkItem(s => ((Cache)s).SaveToDatabase(cacheObject), this);
-        ThreadPool.QueueUserWorkItem(s => ((Cache)s).OverDiskCapacityCompaction(), this);
+        // The database insert and then the size check run on the thread pool, so Set returns without
+        // waiting on the database lock, and the new file has its row before compaction looks for files
+        // without one.
+        ThreadPool.QueueUserWorkItem(s =>
+        {
+            ((Cache)s).SaveToDatabase(cacheObject);
+            ((Cache)s).OverDiskCapacityCompaction();
+        }, this);
     }
 
     private MemoryMappedFile OpenExistingMemoryMappedFile(CacheObject cacheObject)
@@ -155,7 +163,8 @@ public class Cache
     private void SaveToDatabase(CacheObject cacheObject)
     {
         var dbLock = this.GetOrAddCacheLock(_databaseLockName);
-        dbLock.Wait(_dbLockTimeout);
+        if (!dbLock.Wait(_dbLockTimeout))
+            return;
 
         try
         {
@@ -180,7 +189,8 @@ public class Cache
     private void UpdateDatabase(CacheObject cacheObject, Action<CacheObject> updateAction)
     {
         var dbLock = this.GetOrAddCacheLock(_databaseLockName);
-        dbLock.Wait(_dbLockTimeout);
+        if (!dbLock.Wait(_dbLockTimeout))
+            return;
 
         try
         {
@@ -310,7 +320,8 @@ public class Cache
         var dbLock = this.GetOrAddCacheLock(_databaseLockName);
         // Compaction waits up to the ten-minute request timeout for the database lock, longer than
         // the two-minute wait used for inserts and updates.
-        dbLock.Wait(RequestLockTimeout);
+        if (!dbLock.Wait(RequestLockTimeout))
+            return;
 
         try
         {
@@ -341,9 +352,10 @@ public class Cache
                 return;
             }
 
-            // Prioritize removing least recently accessed and least hit files
+            // Prioritize removing least recently accessed and least hit files. A file still without a
+            // row, because its deletion failed, has nothing to rank it by and is left out.
 
-            folderFiles = folderFiles.OrderBy(f => cacheDbFiles[f.Name].LastAccessed).ThenBy(f => cacheDbFiles[f.Name].HitCount).ToList();
+            folderFiles = folderFiles.Where(f => cacheDbFiles.ContainsKey(f.Name)).OrderBy(f => cacheDbFiles[f.Name].LastAccessed).ThenBy(f => cacheDbFiles[f.Name].HitCount).ToList();
 
             var deleteRetryCount = 0;
 
@@ -354,12 +366,15 @@ public class Cache
                 var urlPath = cacheDbFiles[folderFile.Name].UrlPath;
                 var cacheLock = this.GetOrAddCacheLock(urlPath);
                 // Taking the per-key lock keeps the file from being deleted while a request
-                // holding the same key is using it.
-                cacheLock.Wait(RequestLockTimeout);
+                // holding the same key is using it; a key held past the timeout keeps its file.
+                if (!cacheLock.Wait(RequestLockTimeout))
+                    continue;
 
                 try
                 {
                     var length = folderFile.Length;
+                    if (_memoryMappedFileCache.TryRemove(urlPath, out var memoryMappedFile))
+                        memoryMappedFile.Dispose();
                     folderFile.Delete();
 
                     // If the key cannot be removed but is still present, the entry is marked
@@ -379,11 +394,14 @@ public class Cache
                 catch (Exception e)
                 {
                     // After a failure the same file is retried once, after a five-second sleep. A
-                    // second consecutive failure skips it. A success resets the counter.
+                    // second consecutive failure skips it. A success or a skip resets the counter.
                     deleteRetryCount++;
 
                     if (deleteRetryCount >= 2)
+                    {
+                        deleteRetryCount = 0;
                         continue;
+                    }
 
                     _logger.LogError("Failed to remove cache file: {Message}", e.Message);
                     Thread.Sleep(_deleteRetryTimeout);
@@ -451,6 +469,7 @@ public class Cache
         catch (Exception e)
         {
             _logger.LogError(e, "Error removing db files that are not on disk");
+            throw;
         }
         finally
         {

@@ -28,7 +28,7 @@ namespace selneNo.Setup.CustomActions
 
         public void CopyFileFromTemp()
         {
-            JObject oldFile = new JObject();
+            JObject oldFile = null;
             JObject newFile = new JObject();
 
             try
@@ -78,9 +78,12 @@ namespace selneNo.Setup.CustomActions
             catch (Exception ex)
             {
                 _session.Log("Exception while trying to deserialize and read appsettings: " + ex.Message + ", write appsettings old");
-                // On a parse failure oldFile may still be the empty object, and writing it would
-                // leave an empty settings file.
-                WriteNewAppSettings(oldFile, _appsettingsInAppdir);
+                // When the old file itself could not be parsed there is nothing to write, and the new
+                // file stays as installed.
+                if (oldFile != null)
+                {
+                    WriteNewAppSettings(oldFile, _appsettingsInAppdir);
+                }
             }
 
         }

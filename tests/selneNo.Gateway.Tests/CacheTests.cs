@@ -80,6 +80,26 @@ public class CacheTests
 
         Assert.All(bodies, body => Assert.Equal(Body("/driver-download/c.bin"), body));
         Assert.Single(server.Requests);
+        // The download counts one hit and the waiter's answer from the file one more.
+        await RowsAsync(gateway, rows => rows.Count == 1 && rows[0].HitCount >= 2);
+        await Task.Delay(1000);
+        Assert.Equal(2, Assert.Single(await RowsAsync(gateway, _ => true)).HitCount);
+    }
+
+    [Theory]
+    [InlineData(404, 5)]
+    [InlineData(200, 0)]
+    public async Task NotStored_ARefusedOrEmptyDownloadHoldsNoLaterRequestUp(int status, int length)
+    {
+        using var server = new TestServer(_ => Task.FromResult((status, "", new byte[length])));
+        using var gateway = await StartCachingAsync(Directory.CreateTempSubdirectory().FullName);
+        using var client = gateway.CreateClient();
+        client.Timeout = TimeSpan.FromSeconds(30);
+        var url = $"http://127.0.0.1:{server.Port}/liveupdates/packages/e.bin";
+
+        Assert.Equal(status, (int)(await client.GetAsync(url)).StatusCode);
+        Assert.Equal(status, (int)(await client.GetAsync(url)).StatusCode);
+        Assert.Equal(2, server.Requests.Count);
     }
 
     [Theory]
@@ -155,9 +175,12 @@ public class CacheTests
             }
             await client.GetByteArrayAsync($"http://127.0.0.1:{server.Port}/liveupdates/packages/new.bin");
 
-            rows = await RowsAsync(gateway, rows => rows.All(row => row.FileName != oldRow.FileName));
+            rows = await RowsAsync(gateway, rows => rows.All(row => row.FileName != oldRow.FileName) && rows.Count == 2);
             Assert.DoesNotContain(rows, row => row.FileName == oldRow.FileName);
             Assert.Contains(rows, row => row.FileName == recentRow.FileName);
+            // The new download, the most recent, stays with its file; the evicted file is closed.
+            Assert.Contains(rows, row => row.UrlPath.EndsWith("new.bin") && File.Exists(Path.Combine(CacheFolder(gateway), row.FileName)));
+            Assert.DoesNotContain(Directory.GetFiles($"/proc/{gateway.Process.Id}/fd"), fd => new FileInfo(fd).LinkTarget?.Contains(oldRow.FileName) == true);
             Assert.False(File.Exists(Path.Combine(CacheFolder(gateway), oldRow.FileName)));
             Assert.True(File.Exists(Path.Combine(CacheFolder(gateway), recentRow.FileName)));
             Assert.True(Directory.GetFiles(CacheFolder(gateway)).Sum(file => new FileInfo(file).Length) < 2L * 1024 * 1024 * 1024);

@@ -37,6 +37,11 @@ namespace selneNo.Setup.CustomActions.Tests
 
             var expected = JObject.Parse("{'Server':{'Port':9000,'Cache':false,'Hosts':['a','b']},'Level':'Debug','NewKey':'x'}");
             Assert.True(JToken.DeepEquals(expected, JObject.Parse(File.ReadAllText(settings))), File.ReadAllText(settings));
+
+            // A backup that is no JSON leaves the installed file as it is.
+            File.WriteAllText(TempSettings, "{'Level':");
+            Assert.Equal(ActionResult.Success, CustomActions.CopyAppSettingsFromTempToAppDir(session));
+            Assert.True(JToken.DeepEquals(expected, JObject.Parse(File.ReadAllText(settings))), File.ReadAllText(settings));
         }
 
         [Fact]

@@ -41,8 +41,12 @@ public class ClientCacheRequestHandler(ILogger<ClientCacheRequestHandler> logger
 
         var semaphore = _cache.GetOrAddCacheLock(cacheKey);
 
-        // Apply a timeout when attempting to acquire the lock
-        await semaphore.WaitAsync(_cache.RequestLockTimeout);
+        // Apply a timeout when attempting to acquire the lock; past it, the request goes to the
+        // server without the cache.
+        if (!await semaphore.WaitAsync(_cache.RequestLockTimeout))
+        {
+            return;
+        }
 
         bool shouldWait = false;
 
@@ -117,9 +121,9 @@ public class ClientCacheRequestHandler(ILogger<ClientCacheRequestHandler> logger
             }
             finally
             {
-                // This check runs on every exit, including a timeout, so a download that finished
-                // late can still answer the request.
-                if (CanHandleRequestFromCache(cacheKey, e, out _))
+                // This check runs on every exit that has no answer yet, including a timeout, so a
+                // download that finished late can still answer the request.
+                if (!e.RespondFromCache && CanHandleRequestFromCache(cacheKey, e, out _))
                 {
                     _logger.LogInformation("Requests handle from cache in block finally");
                 }

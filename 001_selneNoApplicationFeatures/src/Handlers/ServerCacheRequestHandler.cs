@@ -21,6 +21,13 @@ public class ServerCacheRequestHandler(ILogger<ServerCacheRequestHandler> logger
 
         if (!isValidResponse || !_cache.ShouldCache(e.HttpClient.Request.Url))
         {
+            // A refused download is not stored: its InProgress entry is invalidated and its waiters
+            // are freed, so they and later requests go to the server.
+            if (_cache.TryGetValue(e.HttpClient.Request.RequestUri.AbsolutePath, out var refused) && refused.Status == CacheStatus.InProgress)
+            {
+                refused.Status = CacheStatus.Invalidated;
+                _cache.SignalCompletion(refused.UrlPath);
+            }
             return;
         }
 
@@ -28,7 +35,10 @@ public class ServerCacheRequestHandler(ILogger<ServerCacheRequestHandler> logger
 
         var semaphore = _cache.GetOrAddCacheLock(cacheKey);
 
-        await semaphore.WaitAsync(_cache.RequestLockTimeout);
+        if (!await semaphore.WaitAsync(_cache.RequestLockTimeout))
+        {
+            return;
+        }
         
         try
         {
@@ -61,10 +71,12 @@ public class ServerCacheRequestHandler(ILogger<ServerCacheRequestHandler> logger
                 , CancellationToken.None
             );
             
-            // For an empty or failed save, the entry stays InProgress and no completion is
-            // signalled, so waiters run until their timeout.
+            // An empty or failed save is not stored either: the entry is invalidated and its
+            // waiters are freed.
             if (serverResponseStream == null || serverResponseStream.Length <= 0)
             {
+                cacheObject.Status = CacheStatus.Invalidated;
+                _cache.SignalCompletion(cacheKey);
                 return;
             }
             

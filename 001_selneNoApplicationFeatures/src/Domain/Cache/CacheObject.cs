@@ -20,7 +20,7 @@ public class CacheObject(string urlPath, int originalStatusCode, string fileName
 
     public int HitCount { get; set; }
 
-    public DateTime LastAccessed { get; set; }
+    public DateTime LastAccessed { get; set; } = DateTime.Now;
 
     public static CacheObject CreateInProgress(string urlPath, string fileName)
     {
