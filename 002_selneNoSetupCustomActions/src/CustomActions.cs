@@ -175,11 +175,10 @@ namespace selneNo.Setup.CustomActions
                 var plainBytes = _encoding.GetBytes(plainText);
                 var encryptedBytes = encryptor.TransformFinalBlock(plainBytes, 0, plainBytes.Length);
                 var base64EncryptText = Convert.ToBase64String(encryptedBytes);
-                string mac = "";
                 // The MAC covers the Base64 IV concatenated with the Base64 cipher text, keyed
                 // with the UTF-8 bytes of the Base64 key string rather than the decoded key bytes;
                 // a reader must rebuild it the same way, as lowercase hex without dashes.
-                mac = BitConverter.ToString(HmacSHA256(Convert.ToBase64String(aes.IV) + (base64EncryptText), key)).Replace("-", "").ToLower();
+                string mac = BitConverter.ToString(HmacSHA256(Convert.ToBase64String(aes.IV) + base64EncryptText, key)).Replace("-", "").ToLower();
 
                 var encryptedPayload = new Dictionary<string, object>
                 {
@@ -266,9 +265,7 @@ namespace selneNo.Setup.CustomActions
         [CustomAction]
         public static ActionResult CallSetEmbeddedDataToInstaller(Session session)
         {
-            var test = SetEmbeddedDataToInstaller(session);
-
-            return test;
+            return SetEmbeddedDataToInstaller(session);
         }
     }
 }

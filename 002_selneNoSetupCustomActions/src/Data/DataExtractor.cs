@@ -71,10 +71,10 @@ namespace selneNo.Setup.CustomActions.Data
                 this._session.Log($"Json data: '{json}' extracted from '{path}'.");
                 return InstallerConfiguration.FromJson(json);
             }
-            catch (Exception innerEx)
+            catch (Exception ex)
             {
                 this._session.Log($"Error extracting data from installer located at '{path}'. See more information below");
-                this._session.Log($"Exception: {innerEx}.");
+                this._session.Log($"Exception: {ex}.");
                 this._session.Log("Returning empty config.");
 
                 return null;

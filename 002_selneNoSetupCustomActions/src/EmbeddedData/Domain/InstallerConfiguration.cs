@@ -19,9 +19,7 @@ namespace selneNo.Setup.CustomActions.EmbeddedData.Domain
         {
             // A null or "null" JSON input yields null here, which callers treat as no embedded
             // data.
-            var result = JsonConvert.DeserializeObject<InstallerConfiguration>(json) ?? null;
-            
-            return result == null ? null : result;
+            return JsonConvert.DeserializeObject<InstallerConfiguration>(json);
         }
 
         public override string ToString()
