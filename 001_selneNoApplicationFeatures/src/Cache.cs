@@ -173,8 +173,6 @@ public class Cache
 
             repository.CacheObjects.Add(cacheObject);
             repository.SaveChanges();
-
-            return;
         }
         catch (Exception e)
         {
@@ -200,8 +198,6 @@ public class Cache
             updateAction.Invoke(cacheObject);
             repository.CacheObjects.Update(cacheObject);
             repository.SaveChanges();
-
-            return;
         }
         catch (Exception e)
         {
@@ -241,10 +237,10 @@ public class Cache
             var stream = mmf.CreateViewStream(from, to - from, MemoryMappedFileAccess.Read);
             // The hit count and last access time are updated on the thread pool, after the view is
             // created, so the read does not wait on the database lock.
-            ThreadPool.QueueUserWorkItem(s => ((Cache)s).UpdateDatabase(cacheObject, cj =>
+            ThreadPool.QueueUserWorkItem(s => ((Cache)s).UpdateDatabase(cacheObject, entry =>
             {
-                cj.HitCount++;
-                cj.LastAccessed = DateTime.Now;
+                entry.HitCount++;
+                entry.LastAccessed = DateTime.Now;
             }), this);
             return stream;
         }

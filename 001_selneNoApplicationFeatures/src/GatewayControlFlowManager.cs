@@ -86,9 +86,7 @@ public class GatewayControlFlowManager
     /// </summary>
     private void EnableCacheMode()
     {
-        bool result = _cache.Initialize();
-
-        if (!result)
+        if (!_cache.Initialize())
         {
             _logger.LogError("Cache initialization failed, defaulting to proxy only.");
             _gatewayState = GatewayStates.Default;

@@ -95,9 +95,9 @@ public class ClientCacheRequestHandler(ILogger<ClientCacheRequestHandler> logger
 
             try
             {
-                // Task.Delay(-1) ends only when cts is cancelled, so the completion-source timeout
-                // decides how long this wait lasts.
-                if (await Task.WhenAny(tcs.Task, Task.Delay(-1, cts.Token)) == tcs.Task)
+                // An infinite Task.Delay ends only when cts is cancelled, so the completion-source
+                // timeout decides how long this wait lasts.
+                if (await Task.WhenAny(tcs.Task, Task.Delay(Timeout.Infinite, cts.Token)) == tcs.Task)
                 {
                     // If the wait completes but the entry cannot be served, the method returns
                     // without a response and the request is fetched from the server.
@@ -111,8 +111,6 @@ public class ClientCacheRequestHandler(ILogger<ClientCacheRequestHandler> logger
                     _logger.LogInformation("Request from cache canceled due to timeout, fetching directly");
                     return;
                 }
-
-                return;
             }
             catch (OperationCanceledException)
             {

@@ -84,7 +84,7 @@ public class ServerCacheRequestHandler(ILogger<ServerCacheRequestHandler> logger
             cacheObject.FileSize = serverResponseStream.Length;
             cacheObject.Status = CacheStatus.Available;
             // Cache entries are counted again on every store.
-            cacheObject.HitCount = cacheObject.HitCount + 1;
+            cacheObject.HitCount++;
             cacheObject.UrlPath = cacheKey;
 
             _cache.Set(cacheObject);
@@ -92,8 +92,6 @@ public class ServerCacheRequestHandler(ILogger<ServerCacheRequestHandler> logger
             _cache.SignalCompletion(cacheKey);
 
             _logger.LogDebug("Caching request: {RequestUrl}", e.HttpClient.Request.Url);
-            
-            return;
         }
         catch (Exception ex)
         {
